@@ -8,6 +8,8 @@ using System.Text.Json;
 namespace Toolbox.Core;
 
 public sealed record CatalogIndex(long Revision, CatalogEntry[] Entries);
+public sealed record CatalogEntry(string Id, string Version, long Bytes, string Sha256, string Url);
+public sealed record CatalogChannel(string[] PackageHosts);
 
 public sealed class RemoteCatalog(ModuleCatalog packages, CatalogChannel channel)
 {

@@ -13,5 +13,5 @@ public sealed record AudioReport(
     string Summary,
     IReadOnlyList<AudioDifference> Differences,
     byte[] PreviewA,
-    byte[] PreviewB
+    byte[]? PreviewB = null
 );
