@@ -44,7 +44,7 @@ public class BridgeTests
         File.WriteAllText(paths[1], "same");
         File.WriteAllText(paths[2], "diff");
         File.WriteAllText(paths[3], "other text");
-        var groups = Bridge(TempDir(), new { command = "duplicates", paths });
+        var groups = Bridge(TempDir(), new { command = "duplicates", paths = paths.Append(paths[2]) });
         Assert.Equal(new[] { paths[0], paths[1] }, groups.Deserialize<string[][]>()!.Single());
     }
 

@@ -96,7 +96,7 @@ public class ModuleTests
         Bridge(data, new { command = "rewind-session-save", value = "train", text = source + "More.", replaceSession = true });
         Assert.Equal(["train"], Bridge(data, new { command = "rewind-sessions" }).Deserialize<string[]>()!);
         Assert.EndsWith("More.", Bridge(data, new { command = "rewind-session-open", value = "TRAIN" }).GetProperty("source").GetString());
-        Bridge(data, new { command = "rewind-session-delete", value = "Train" });
+        Bridge(data, new { command = "rewind-session-delete", value = " Train " });
         Assert.Equal(0, Bridge(data, new { command = "rewind-sessions" }).GetArrayLength());
         Assert.Equal("That saved session is missing.", Bridge(data, new { command = "rewind-session-open", value = "Train" }, false).GetString());
     }

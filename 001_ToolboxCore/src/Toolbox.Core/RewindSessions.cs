@@ -60,7 +60,7 @@ public sealed class RewindSessions(string root)
     public bool Delete(string name)
     {
         Open(name);
-        File.Delete(SessionPath(name));
+        File.Delete(SessionPath(ValidateName(name)));
         return true;
     }
 

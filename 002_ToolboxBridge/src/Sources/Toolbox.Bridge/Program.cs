@@ -190,6 +190,7 @@ static object Duplicates(string[] paths)
 {
     var groups = paths.Select(path => new FileInfo(path))
         .Where(file => file.Exists && (file.Attributes & FileAttributes.ReparsePoint) == 0)
+        .DistinctBy(file => file.FullName)
         .GroupBy(file => file.Length)
         .Where(group => group.Count() > 1)
         .SelectMany(group => group.Select(file => {
