@@ -2,6 +2,11 @@ using System.Security.Cryptography;
 
 namespace Toolbox.Core;
 
+public sealed record MoveProposal(string Source, string Destination, string? Issue = null);
+public sealed record FileStamp(long Length, long LastWriteUtc, string Sha256);
+public sealed record MoveRow(string Source, string Destination, string Temporary, FileStamp Stamp, string State, string? Detail = null);
+public sealed record FileReceipt(string Id, DateTimeOffset Created, IReadOnlyList<MoveRow> Rows);
+
 /// <summary>Applies and undoes file category moves with drift checks and a local receipt.</summary>
 public sealed class FileJobs
 {

@@ -1,5 +1,8 @@
 namespace Toolbox.Core;
 
+/// <summary>User-chosen recipe: step order and rename settings.</summary>
+public sealed record SavedRecipe(bool RenameFirst, string Pattern, string Value, string Replacement);
+
 /// <summary>Deterministic, reviewable suggestions; users choose every move.</summary>
 public static class FileSuggestions
 {

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 
 namespace Toolbox.Core;
+/// <summary>A numbered line and its text.</summary>
+public sealed record CollisionQuote(int Line, string Text);
 public sealed record IdeaCollision(CollisionQuote First, CollisionQuote Second, IReadOnlyList<string> SharedTerms);
 public sealed record CollisionReport(IReadOnlyList<IdeaCollision> Connections, IReadOnlyList<IdeaCollision> Unsupported);
 public static partial class IdeaCollisions

@@ -3,6 +3,11 @@ using System.Text.RegularExpressions;
 
 namespace Toolbox.Core;
 
+/// <summary>Typed actions agreed with a model.</summary>
+public sealed record ActionResponse(ActionItem[] Actions);
+/// <summary>A model's index and category.</summary>
+public sealed record CategoryChoice(int Index, string Category);
+
 /// <summary>Category choices returned by the model.</summary>
 public sealed record CategoryResponse(CategoryChoice[] Categories);
 

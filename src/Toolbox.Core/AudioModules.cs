@@ -1,12 +1,18 @@
-using System.Security.Cryptography;
-using System.Runtime.InteropServices;
-
 namespace Toolbox.Core;
 
-public sealed record MoveProposal(string Source, string Destination, string? Issue = null);
-public sealed record FileStamp(long Length, long LastWriteUtc, string Sha256);
-public sealed record MoveRow(string Source, string Destination, string Temporary, FileStamp Stamp, string State, string? Detail = null);
-public sealed record FileReceipt(string Id, DateTimeOffset Created, IReadOnlyList<MoveRow> Rows);
+public sealed record AudioDifference(
+    double Start,
+    double End,
+    double LevelChange,
+    double ToneChange
+);
+
+public sealed record AudioReport(
+    string Summary,
+    IReadOnlyList<AudioDifference> Differences,
+    byte[] PreviewA,
+    byte[]? PreviewB = null
+);
 
 public static class AudioModules
 {
