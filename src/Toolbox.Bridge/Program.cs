@@ -26,20 +26,20 @@ try {
         "idea-collisions" => Collisions(),
         "memory-check" => Memory(),
         "audio-report" => OpenAudio(),
-        "studio-conflicts" => Studio("spec-shredder", () => StudioText.Conflicts(request.Text ?? "")),
-        "studio-decision" => Studio("spec-shredder", () => StudioText.Decision(
+        "studio-conflicts" => IfInstalled("spec-shredder", () => StudioText.Conflicts(request.Text ?? "")),
+        "studio-decision" => IfInstalled("spec-shredder", () => StudioText.Decision(
             StudioText.Conflicts(request.Text ?? "").FirstOrDefault(item
                 => $"{item.FirstLine}-{item.SecondLine}" == request.Id)
                 ?? throw new ArgumentException("Choose a current conflict."),
             value == "first")),
-        "studio-ledger" => Studio("source-ledger", () => StudioText.MatchClaims(request.Text ?? "", value)),
-        "text-compare" => Studio("text-compare", () => {
+        "studio-ledger" => IfInstalled("source-ledger", () => StudioText.MatchClaims(request.Text ?? "", value)),
+        "text-compare" => IfInstalled("text-compare", () => {
             var item = TextCompare.Run(request.Text ?? "", value);
             return new { item.Summary, item.Changes, Report = item.Report() };
         }),
-        "studio-redline" => Studio("screenshot-redline", () => StudioVisual.Inspect(request.Text ?? "",
+        "studio-redline" => IfInstalled("screenshot-redline", () => StudioVisual.Inspect(request.Text ?? "",
             value == "sample" ? StudioVisual.RedlineSample : request.Regions ?? [])),
-        "studio-brand" => Studio("brand-stress-test", () => {
+        "studio-brand" => IfInstalled("brand-stress-test", () => {
             if (paths.Length != 2
                 || !int.TryParse(paths[0], out var width)
                 || !int.TryParse(paths[1], out var height)) {
@@ -48,7 +48,7 @@ try {
 
             return StudioVisual.Stress(width, height, request.Text ?? "", value);
         }),
-        "studio-demo" => Studio("demo-builder", () => StudioVisual.Script(request.Text ?? "", paths)),
+        "studio-demo" => IfInstalled("demo-builder", () => StudioVisual.Script(request.Text ?? "", paths)),
         "voice-model" => await DownloadModel(),
         "voice-draft" => VoiceNotes.Draft(VoiceModule(), request.Text ?? ""),
         "voice-transcribe" => await Transcribe(),
@@ -76,10 +76,10 @@ try {
         "apply" => jobs.Apply(request.Rows ?? []),
         "undo" => jobs.Undo(request.Id ?? ""),
         "rewind" => Rewind(),
-        "rewind-sessions" => Studio("rewind", rewindSessions.List),
-        "rewind-session-open" => Studio("rewind", () => rewindSessions.Open(value)),
-        "rewind-session-save" => Studio("rewind", () => rewindSessions.Save(value, request.Text ?? "", request.ReplaceSession)),
-        "rewind-session-delete" => Studio("rewind", () => rewindSessions.Delete(value)),
+        "rewind-sessions" => IfInstalled("rewind", rewindSessions.List),
+        "rewind-session-open" => IfInstalled("rewind", () => rewindSessions.Open(value)),
+        "rewind-session-save" => IfInstalled("rewind", () => rewindSessions.Save(value, request.Text ?? "", request.ReplaceSession)),
+        "rewind-session-delete" => IfInstalled("rewind", () => rewindSessions.Delete(value)),
         "check-public-release" => await PublicReleases.Check(RuntimeInformation.ProcessArchitecture == Architecture.Arm64
             ? "osx-arm64" : "osx-x64"),
         "duplicates" => Duplicates(paths),
@@ -141,7 +141,7 @@ try {
         return AudioModules.Run(request.Id, paths);
     }
 
-    T Studio<T>(string id, Func<T> action) {
+    T IfInstalled<T>(string id, Func<T> action) {
         if (catalog.Installed(id) is null) {
             throw new InvalidOperationException("Install this module before using its workflow.");
         }
@@ -188,7 +188,7 @@ static object Search(string query, IReadOnlyList<ImageEntry> images) => images
 
 static object Duplicates(string[] paths)
 {
-    var groups = paths.Select(path => new FileInfo(path))
+    return paths.Select(path => new FileInfo(path))
         .Where(file => file.Exists && (file.Attributes & FileAttributes.ReparsePoint) == 0)
         .DistinctBy(file => file.FullName)
         .GroupBy(file => file.Length)
@@ -204,5 +204,4 @@ static object Duplicates(string[] paths)
           .GroupBy(item => item.Hash!).Where(matches => matches.Count() > 1)
           .Select(matches => matches.Select(item => item.Path).Order().ToArray()))
         .ToArray();
-    return groups;
 }

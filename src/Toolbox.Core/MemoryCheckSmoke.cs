@@ -17,19 +17,19 @@ public static class MemoryCheckSmoke
         {
             catalog.Install(textPackage, textManifest.Capabilities.ToHashSet(StringComparer.Ordinal));
         }
-        if (catalog.Installed("memory-check") is not null)
+        if (catalog.Installed(MemoryCheck.ModuleId) is not null)
         {
             throw new InvalidOperationException("The Memory Check smoke test requires it to start uninstalled.");
         }
 
-        var memoryPackage = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, "memory-check.toolboxmodule"));
+        var memoryPackage = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, MemoryCheck.ModuleId + ".toolboxmodule"));
         var manifest = catalog.Verify(memoryPackage);
         catalog.Install(memoryPackage, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        if (catalog.Installed("memory-check")?.Version != manifest.Version)
+        if (catalog.Installed(MemoryCheck.ModuleId)?.Version != manifest.Version)
         {
             throw new InvalidOperationException("Memory Check did not install.");
         }
-        var text = File.ReadAllText(Path.Combine(starterRoot, "memory-check-demo.txt"));
+        var text = File.ReadAllText(Path.Combine(starterRoot, MemoryCheck.DemoFile));
         var note = text.Split(MemoryCheck.Marker, StringSplitOptions.None)[1];
         var report = MemoryCheck.Run(text);
         if (!report.Judgments.Select(item => item.Verdict).SequenceEqual(

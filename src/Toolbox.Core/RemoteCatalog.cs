@@ -22,7 +22,7 @@ public sealed class RemoteCatalog(ModuleCatalog packages, CatalogChannel channel
         var ids = new HashSet<string>(StringComparer.Ordinal);
         foreach (var entry in index.Entries)
             if (entry is null || string.IsNullOrWhiteSpace(entry.Id) || !ids.Add(entry.Id) ||
-                !Version.TryParse(entry.Version, out _) || entry.Bytes is <= 0 or > 65536 ||
+                !Version.TryParse(entry.Version, out _) || entry.Bytes is <= 0 or > ModuleCatalog.MaximumPackageBytes ||
                 entry.Sha256 is not { Length: 64 } hash || !hash.All(Uri.IsHexDigit) || !channel.PackageHosts.Contains(UpdateVerifier.SecureUri(entry.Url).IdnHost, StringComparer.OrdinalIgnoreCase))
                 throw new InvalidDataException("The signed catalog contains an invalid package entry.");
         return index;

@@ -38,10 +38,9 @@ public static partial class Rewind
         int lineNumber = 0;
         while (true)
         {
-            string? rawLine = reader.ReadLine();
-            if (rawLine is null) break;
+            string? line = reader.ReadLine();
+            if (line is null) break;
             lineNumber++;
-            string line = rawLine;
             if (line.Trim().Equals(Marker, StringComparison.Ordinal))
             {
                 if (reachedMarker) throw new ArgumentException("Keep exactly one listening marker.");
