@@ -212,9 +212,9 @@ public static partial class MemoryCheck
         }
         if (word.Length > 4 && word.EndsWith('s') && !word.EndsWith("ss", StringComparison.Ordinal))
         {
-            return word[..^1];
+            word = word[..^1];
         }
-        return word;
+        return word.Length > 4 && word.EndsWith('e') ? word[..^1] : word;
     }
 
     [GeneratedRegex(@"(?<=[.!?])\s+")]

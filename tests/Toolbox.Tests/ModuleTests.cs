@@ -76,10 +76,13 @@ public class ModuleTests
     [Fact]
     public void MemoryCheckJudgesRecallAndListsMissedSentence()
     {
-        var report = Bridge(Install("memory-check"), new { command = "memory-check", text = Demo(MemoryCheck.DemoFile) });
+        string data = Install("memory-check");
+        var report = Bridge(data, new { command = "memory-check", text = Demo(MemoryCheck.DemoFile) });
         Assert.Equal(["grounded", "contradicted", "uncertain"], report.GetProperty("judgments").EnumerateArray().Select(item => item.GetProperty("verdict").GetString()));
         Assert.Equal("The source gives 140 where the recall says 120.", report.GetProperty("judgments")[1].GetProperty("reason").GetString());
         Assert.Equal(8, report.GetProperty("missing").EnumerateArray().Single().GetProperty("line").GetInt32());
+        var plural = Bridge(data, new { command = "memory-check", text = "The keeper trimmed the candles.\n--- SOURCE NOTE ---\nThe keeper trimmed each candle." });
+        Assert.Equal("grounded", plural.GetProperty("judgments")[0].GetProperty("verdict").GetString());
     }
 
     [Fact]
